@@ -1,0 +1,7 @@
+namespace OBTETIX.CoreSIE
+{
+    public class FileName
+    {
+        public string fName { get; set; }
+    }
+}
