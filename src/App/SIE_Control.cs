@@ -163,7 +163,7 @@ namespace OBTETIX
 
         private void AutoClose()
         {
-            if (ConfigurationManager.AppSettings["auto_close_program"] == "ON")
+            if (auto_close == "ON")
             {
                 Application.Exit();
                 this.Close();
@@ -978,22 +978,15 @@ namespace OBTETIX
 
             program_start = DateTime.Now;
 
-            if (auto_process == "ON")
+            if (show_program == "OFF")
             {
-                if (show_program == "OFF")
-                {
-                    auto_close = "ON";
-                    this.Hide();
-                }
-                btn_start.Enabled = false;
-                if (!BG_FTP_WORK.IsBusy)
-                {
-                    BG_FTP_WORK.RunWorkerAsync();
-                }
+                auto_close = "ON";
+                this.Hide();
             }
-            else
+            btn_start.Enabled = false;
+            if (!BG_FTP_WORK.IsBusy)
             {
-                btn_start.Enabled = true;
+                BG_FTP_WORK.RunWorkerAsync();
             }
         }
         #endregion

@@ -831,7 +831,7 @@ namespace OBTETIX
 
         private void AutoClose()
         {
-            if (ConfigurationManager.AppSettings["auto_close_program"] == "ON")
+            if (auto_close == "ON")
             {
                 Application.Exit();
                 this.Close();
@@ -877,22 +877,15 @@ namespace OBTETIX
             BG_Timeout.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.BG_Timeout_RunWorkerCompleted);
 
             program_start = DateTime.Now;
-            if (auto_process == "ON")
+            if (show_program == "OFF")
             {
-                if (show_program == "OFF")
-                {
-                    auto_close = "ON";
-                    this.Hide();
-                }
-                btn_start.Enabled = false;
-                if (!BG_FTP_WORK.IsBusy)
-                {
-                    BG_FTP_WORK.RunWorkerAsync();
-                }
+                auto_close = "ON";
+                this.Hide();
             }
-            else
+            btn_start.Enabled = false;
+            if (!BG_FTP_WORK.IsBusy)
             {
-                btn_start.Enabled = true;
+                BG_FTP_WORK.RunWorkerAsync();
             }
         }
     }
