@@ -1,0 +1,146 @@
+using System;
+using System.Data;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using OBTETIX.CoreSIE;
+using Xunit;
+
+namespace OBTETIX.Tests
+{
+    /// <summary>
+    /// OBTETIX.exe started as its users start it: under mono with MONO_IOMAP=all, in a folder of its own with its own
+    /// settings, against the servers of .ci/services; each waits for the program to end by itself
+    /// </summary>
+    public class ProgramTests
+    {
+        private static readonly Random random = new Random();
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "obtetix-" + Guid.NewGuid().ToString("N"));
+        private readonly DataSystem data_sys = new DataSystem();
+        private string error;
+
+        private string Log => File.ReadAllText(Path.Combine(folder, "Log", "Log_" + DateTime.Now.ToString("yyMM") + ".txt"));
+        private string Report => File.ReadAllText(Path.Combine(folder, "LogEmailError", "ErrorReport.html"));
+
+        public ProgramTests()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "Inbox"));
+        }
+
+        private static string NewFileName()
+        {
+            return "STOCKINDATA_" + DateTime.Today.AddDays(-random.Next(10000)).ToString("yyyyMMdd") + random.Next(100).ToString("00") + ".txt";
+        }
+
+        private static string Line(IF_SIE_TEMP_TR v)
+        {
+            return string.Join(",", v.DEALER_ID, v.DELIVERY_NO, v.DELIVERY_DATE, v.VIN, v.COLOR_CODE, v.PRICELIST.Replace(".", ""),
+                v.NETPRICE.Replace(".", ""), v.VATPRICE.Replace(".", ""), v.TOTPRICE.Replace(".", ""), v.TAX_NO, v.TAX_DATE,
+                v.TAX_RECV_DATE, v.MODEL_CODE, v.DUEDATE, v.KEY_NO, v.ENGINE_NO);
+        }
+
+        /// <summary>
+        /// Starts the program with the test output's exe.config, the settings given as key, value pairs
+        /// </summary>
+        private Process Start(params string[] settings)
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (string file in Directory.GetFiles(bin).Where(f => f.EndsWith(".exe") || f.EndsWith(".dll") || f.EndsWith("_FORMAT.txt")))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            XDocument config = XDocument.Load(Path.Combine(bin, "OBTETIX.exe.config"));
+            for (int i = 0; i < settings.Length; i += 2)
+            {
+                config.Descendants("add").Single(a => (string)a.Attribute("key") == settings[i]).SetAttributeValue("value", settings[i + 1]);
+            }
+            config.Save(Path.Combine(folder, "OBTETIX.exe.config"));
+
+            var info = new ProcessStartInfo("mono", "OBTETIX.exe") { WorkingDirectory = folder, UseShellExecute = false };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Process.Start(info);
+        }
+
+        private static void AssertEnds(Process program, int seconds)
+        {
+            using (program)
+            {
+                if (!program.WaitForExit(seconds * 1000))
+                {
+                    program.Kill();
+                    Assert.Fail("the program is still running after " + seconds + " s");
+                }
+            }
+        }
+
+        [Fact]
+        public void Folder_source_backs_up_imports_stocks_in_and_reports_the_refused()
+        {
+            string file = NewFileName(), inbox = Path.Combine(folder, "Inbox");
+            IF_SIE_TEMP_TR good1 = DataSystemTests.Vehicle(file, 1), good2 = DataSystemTests.Vehicle(file, 2), late = DataSystemTests.Vehicle(file, 3);
+            late.DUEDATE = DateTime.Today.AddDays(-3).ToString("yyyy-MM-dd");
+            File.WriteAllLines(Path.Combine(inbox, file), new[] { Line(good1), Line(good2), Line(late) });
+            File.WriteAllText(Path.Combine(inbox, "OTHER.txt"), "not a stock-in file");
+
+            AssertEnds(Start("data_from", "Inbox\\", "auto_process", "ON", "auto_close_program", "ON"), 180);
+
+            Assert.True(File.Exists(Path.Combine(folder, "Backup", file)));
+            Assert.False(File.Exists(Path.Combine(inbox, file)));
+            Assert.True(File.Exists(Path.Combine(inbox, "OTHER.txt")));
+            Assert.Contains("VIN : " + good1.VIN + " Success", Log);
+            Assert.True(data_sys.IsDuplicateVIN("DLR01", good1.VIN, out error));
+            Assert.True(data_sys.IsDuplicateVIN("DLR01", good2.VIN, out error));
+            Assert.False(data_sys.IsDuplicateVIN("DLR01", late.VIN, out error));
+            DataTable logged = new Connection().Execute("SELECT ERROR_TYPE FROM IF_SIE_ERROR_LOG WHERE VIN='" + late.VIN + "'", out error);
+            Assert.Equal("S", logged.Rows[0]["ERROR_TYPE"]);
+            Assert.Contains(late.VIN, Report);
+        }
+
+        [Fact]
+        public void Ftp_source_of_a_hidden_run_downloads_deletes_on_the_server_stocks_in_and_closes()
+        {
+            string file = NewFileName();
+            IF_SIE_TEMP_TR vehicle = DataSystemTests.Vehicle(file, 1);
+            File.WriteAllLines(FtpSystemTests.FtpFolder + file, new[] { Line(vehicle) });
+
+            // hidden: the run closes itself at its end although auto_close_program is OFF
+            AssertEnds(Start("data_from", "ftp", "check_size", "SV=DL", "show_program", "OFF", "auto_close_program", "OFF"), 120);
+
+            Assert.True(File.Exists(Path.Combine(folder, "Backup", file)));
+            Assert.False(File.Exists(FtpSystemTests.FtpFolder + file));
+            Assert.Contains("VIN : " + vehicle.VIN + " Success", Log);
+            Assert.True(data_sys.IsDuplicateVIN("DLR01", vehicle.VIN, out error));
+        }
+
+        [Fact]
+        public void Ftp_down_logs_and_reports_a_connection_error()
+        {
+            AssertEnds(Start("data_from", "ftp", "ftp_port", ":2199", "connect_ftp_fail", "1"), 120);
+
+            Assert.Contains("Connect Ftp Fail", Report);
+            Assert.Contains("Unable to connect", Report);
+            Assert.Contains("Not Found File Data", Log);
+        }
+
+        [Fact]
+        public void Start_button_runs_the_collection_when_auto_process_is_off()
+        {
+            Process program = Start("data_from", "Inbox\\", "auto_process", "OFF");
+            Process.Start("bash", "-c \"w=$(xdotool search --sync --name '^SIE_Control$' | head -1); eval $(xdotool getwindowgeometry --shell $w); sleep 1;"
+                + " xdotool mousemove --window $w $((WIDTH - WIDTH * 45 / 688)) $((HEIGHT * 22 / 362)) click 1\"").WaitForExit(30000);
+
+            AssertEnds(program, 60);
+            Assert.Contains("Not Found File Data", Log);
+        }
+
+        [Fact]
+        public void Without_auto_process_the_window_closes_itself_at_time_out()
+        {
+            AssertEnds(Start("auto_process", "OFF", "auto_close_program", "OFF", "time_out", "1"), 150);
+
+            Assert.Contains("Timeout Expired", Log);
+            Assert.DoesNotContain("Download Start", Log);
+        }
+    }
+}
