@@ -27,7 +27,7 @@ namespace SqlServerStandIn
     {
         private readonly MySqlCommand inner = new MySqlCommand();
 
-        public static string Translate(string sql)
+        private static string Translate(string sql)
         {
             const RegexOptions ic = RegexOptions.IgnoreCase;
             sql = Regex.Replace(sql, @"\s*WITH\s*\(\s*NOLOCK\s*\)", "", ic);
