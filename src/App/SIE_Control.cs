@@ -313,6 +313,8 @@ namespace OBTETIX
                                         limited_count = 0;
                                     }
                                 }
+                                bool download_fail = complete;
+                                limited_count = 0;
                                 complete = true;
 
                                 download_size = txt_sys.GetFileSize(path_backup + file.fName);
@@ -334,23 +336,28 @@ namespace OBTETIX
                                     check_download_size = ftp_size == download_size;
                                 }
 
-                                if (check_download_size)
+                                if (download_fail)
+                                {
+                                    complete = false;
+                                }
+                                else if (check_download_size)
                                 {
                                     error = "";
                                     BG_FTP_WORK.ReportProgress(0, "Download " + file.fName + " complete....." + GetDateUS("dd/MM/yyyy hh:mm:ss"));
 
                                     BG_FTP_WORK.ReportProgress(0, "Ftp Delete " + file.fName);
-                                    while (!ftp.delete(file.fName, out error))
+                                    while (!ftp.delete(file.fName, out error) && limited_count++ < limited_error)
                                     {
                                         BG_FTP_WORK.ReportProgress(1, "Ftp Delete Fail " + file.fName);
                                         System.Threading.Thread.Sleep(wait_error * 1000);
                                     }
-                                    BG_FTP_WORK.ReportProgress(0, "Ftp Delete " + file.fName + " complete....." + GetDateUS("dd/MM/yyyy hh:mm:ss"));
+                                    limited_count = 0;
+                                    BG_FTP_WORK.ReportProgress(error == "" ? 0 : 1, "Ftp Delete " + file.fName + (error == "" ? " complete....." : " fail.....") + GetDateUS("dd/MM/yyyy hh:mm:ss"));
 
                                     list_file_name.Add(new FileName() { fName = file.fName });
                                     complete = false;
 
-                                    reconnect = 0;
+                                    reconnect = Convert.ToInt16(ConfigurationManager.AppSettings["connect_ftp_fail"]);
                                 }
                                 else
                                 {
@@ -439,13 +446,19 @@ namespace OBTETIX
                                         limited_count = 0;
                                     }
                                 }
+                                bool download_fail = complete;
+                                limited_count = 0;
                                 complete = true;
 
                                 download_size = txt_sys.GetFileSize(path_backup + "\\" + file.fName);
                                 BG_FTP_WORK.ReportProgress(0, "File name " + file.fName + Environment.NewLine
                                                             + "-- Directory size = " + Convert.ToString(directory_size) + " bytes" + Environment.NewLine
                                                             + "-- Download size = " + Convert.ToString(download_size) + " bytes");
-                                if (directory_size == download_size)
+                                if (download_fail)
+                                {
+                                    complete = false;
+                                }
+                                else if (directory_size == download_size)
                                 {
                                     error = "";
                                     BG_FTP_WORK.ReportProgress(0, "Download " + file.fName + " complete....." + GetDateUS("dd/MM/yyyy hh:mm:ss"));
@@ -457,7 +470,7 @@ namespace OBTETIX
                                     list_file_name.Add(new FileName() { fName = file.fName });
                                     complete = false;
 
-                                    reconnect = 0;
+                                    reconnect = Convert.ToInt16(ConfigurationManager.AppSettings["connect_ftp_fail"]);
                                 }
                                 else
                                 {
@@ -567,7 +580,7 @@ namespace OBTETIX
                     if (!data_sys.Insert_IF_SIE_TEMP_HD(dataHD, out error, ref complete))
                     {
                         BG_IMPORTDATA_WORK.ReportProgress(1, "Error Insert IF_SIE_TEMP_HD : " + error);
-                        return;
+                        continue;
                     }
                     while (!complete)
                     {
@@ -628,6 +641,16 @@ namespace OBTETIX
 
         private void BG_IMPORTDATA_WORK_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Cancelled || e.Error != null)
+            {
+                string message = "Insert Data to table " + (e.Cancelled ? "cancelled" : "error : " + e.Error.Message) + " .... " + GetDateUS("dd/MM/yyyy hh:mm:ss") + Environment.NewLine;
+                txt_Display.Text += message;
+                LogFile(message);
+                LogFile("//-------------------------------------------------------------//" + Environment.NewLine);
+                SetLastPositionDisplay();
+                AutoClose();
+                return;
+            }
             txt_Display.Text += "Insert Data to table complete.....";
             LogFile("Insert Data to table complete.....");
 
@@ -691,7 +714,7 @@ namespace OBTETIX
                             }
 
                             System.Threading.Thread.Sleep(wait_error * 1000);
-                            return;
+                            continue;
                         }
 
                         data_sys = new DataSystem();
@@ -852,7 +875,7 @@ namespace OBTETIX
         {
             program_end = DateTime.Now;
             TimeSpan time_end = (program_end - program_start);
-            int minutes = time_end.Minutes, seconds = time_end.Seconds;
+            int minutes = (int)time_end.TotalMinutes, seconds = time_end.Seconds;
             string time_diff = minutes > 0 ? minutes.ToString() + " Minutes" : seconds.ToString() + " Seconds";
 
             this.txt_Display.Text += "Program Program SIE Interfac start : " + program_start.ToString("dd/MM/yyyy hh:mm:ss") + Environment.NewLine;

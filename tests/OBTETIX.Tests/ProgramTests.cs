@@ -79,8 +79,11 @@ namespace OBTETIX.Tests
         {
             string file = NewFileName(), inbox = Path.Combine(folder, "Inbox");
             IF_SIE_TEMP_TR good1 = DataSystemTests.Vehicle(file, 1), good2 = DataSystemTests.Vehicle(file, 2), late = DataSystemTests.Vehicle(file, 3);
+            IF_SIE_TEMP_TR bad_price = DataSystemTests.Vehicle(file, 4);
             late.DUEDATE = DateTime.Today.AddDays(-3).ToString("yyyy-MM-dd");
-            File.WriteAllLines(Path.Combine(inbox, file), new[] { Line(good1), Line(good2), Line(late) });
+            bad_price.NETPRICE = "10000x0.00";
+            // a price that can't be converted is logged and the rows after it still go on
+            File.WriteAllLines(Path.Combine(inbox, file), new[] { Line(bad_price), Line(good1), Line(good2), Line(late) });
             File.WriteAllText(Path.Combine(inbox, "OTHER.txt"), "not a stock-in file");
 
             AssertEnds(Start("data_from", "Inbox\\", "auto_process", "ON", "auto_close_program", "ON"), 180);
@@ -95,6 +98,20 @@ namespace OBTETIX.Tests
             DataTable logged = new Connection().Execute("SELECT ERROR_TYPE FROM IF_SIE_ERROR_LOG WHERE VIN='" + late.VIN + "'", out error);
             Assert.Equal("S", logged.Rows[0]["ERROR_TYPE"]);
             Assert.Contains(late.VIN, Report);
+            Assert.Contains(bad_price.VIN, Report);
+        }
+
+        [Fact]
+        public void A_file_whose_name_holds_no_date_ends_the_run_at_import_without_stock_in()
+        {
+            string file = "STOCKINDATA_1.txt";
+            File.WriteAllLines(Path.Combine(folder, "Inbox", file), new[] { Line(DataSystemTests.Vehicle(file, 1)) });
+
+            AssertEnds(Start("data_from", "Inbox\\", "auto_process", "ON", "auto_close_program", "ON"), 120);
+
+            Assert.Contains("Insert Data to table error", Log);
+            Assert.DoesNotContain("Insert Data to table complete", Log);
+            Assert.DoesNotContain("Insert Data to Stock", Log);
         }
 
         [Fact]
@@ -111,6 +128,30 @@ namespace OBTETIX.Tests
             Assert.False(File.Exists(FtpSystemTests.FtpFolder + file));
             Assert.Contains("VIN : " + vehicle.VIN + " Success", Log);
             Assert.True(data_sys.IsDuplicateVIN("DLR01", vehicle.VIN, out error));
+        }
+
+        [Fact]
+        public void Ftp_file_that_never_downloads_stays_on_the_server_and_the_next_file_still_downloads()
+        {
+            string day = DateTime.Today.AddDays(-random.Next(10000)).ToString("yyyyMMdd");
+            string unreadable = "STOCKINDATA_" + day + "01.txt", file = "STOCKINDATA_" + day + "02.txt";
+            IF_SIE_TEMP_TR vehicle = DataSystemTests.Vehicle(file, 1);
+            File.WriteAllLines(FtpSystemTests.FtpFolder + unreadable, new[] { Line(DataSystemTests.Vehicle(unreadable, 1)) });
+            File.WriteAllLines(FtpSystemTests.FtpFolder + file, new[] { Line(vehicle) });
+            Process.Start("chmod", "000 " + FtpSystemTests.FtpFolder + unreadable).WaitForExit();
+            try
+            {
+                // every download of the first file fails (the FTP user may not read it): 11 tries, 10 s apart
+                AssertEnds(Start("data_from", "ftp", "check_size", "SV>=DL"), 240);
+
+                Assert.True(File.Exists(FtpSystemTests.FtpFolder + unreadable));
+                Assert.False(File.Exists(FtpSystemTests.FtpFolder + file));
+                Assert.Contains("VIN : " + vehicle.VIN + " Success", Log);
+            }
+            finally
+            {
+                File.Delete(FtpSystemTests.FtpFolder + unreadable);
+            }
         }
 
         [Fact]
