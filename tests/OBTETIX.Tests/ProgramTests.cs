@@ -11,14 +11,17 @@ namespace OBTETIX.Tests
 {
     /// <summary>
     /// OBTETIX.exe started as its users start it: under mono with MONO_IOMAP=all, in a folder of its own with its own
-    /// settings, against the servers of .ci/services; each waits for the program to end by itself
+    /// settings, against the servers of .ci/services; each waits for the program to end by itself. V2Host.exe starts
+    /// SIE_ControlV2 the same way.
     /// </summary>
+    [Collection("FTP folder")]
     public class ProgramTests
     {
         private static readonly Random random = new Random();
         private readonly string folder = Path.Combine(Path.GetTempPath(), "obtetix-" + Guid.NewGuid().ToString("N"));
         private readonly DataSystem data_sys = new DataSystem();
         private string error;
+        private string exe = "OBTETIX.exe";
 
         private string Log => File.ReadAllText(Path.Combine(folder, "Log", "Log_" + DateTime.Now.ToString("yyMM") + ".txt"));
         private string Report => File.ReadAllText(Path.Combine(folder, "LogEmailError", "ErrorReport.html"));
@@ -55,9 +58,9 @@ namespace OBTETIX.Tests
             {
                 config.Descendants("add").Single(a => (string)a.Attribute("key") == settings[i]).SetAttributeValue("value", settings[i + 1]);
             }
-            config.Save(Path.Combine(folder, "OBTETIX.exe.config"));
+            config.Save(Path.Combine(folder, exe + ".config"));
 
-            var info = new ProcessStartInfo("mono", "OBTETIX.exe") { WorkingDirectory = folder, UseShellExecute = false };
+            var info = new ProcessStartInfo("mono", exe) { WorkingDirectory = folder, UseShellExecute = false };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             return Process.Start(info);
         }
@@ -130,9 +133,12 @@ namespace OBTETIX.Tests
             Assert.True(data_sys.IsDuplicateVIN("DLR01", vehicle.VIN, out error));
         }
 
-        [Fact]
-        public void Ftp_file_that_never_downloads_stays_on_the_server_and_the_next_file_still_downloads()
+        [Theory]
+        [InlineData("OBTETIX.exe")]
+        [InlineData("V2Host.exe")]
+        public void Ftp_file_that_never_downloads_stays_on_the_server_and_the_next_file_still_downloads(string exe)
         {
+            this.exe = exe;
             string day = DateTime.Today.AddDays(-random.Next(10000)).ToString("yyyyMMdd");
             string unreadable = "STOCKINDATA_" + day + "01.txt", file = "STOCKINDATA_" + day + "02.txt";
             IF_SIE_TEMP_TR vehicle = DataSystemTests.Vehicle(file, 1);
@@ -152,6 +158,25 @@ namespace OBTETIX.Tests
             {
                 File.Delete(FtpSystemTests.FtpFolder + unreadable);
             }
+        }
+
+        [Fact]
+        public void V2_imports_and_stocks_in_past_a_refused_header_and_a_bad_price_and_leaves_the_window_to_time_out()
+        {
+            exe = "V2Host.exe";
+            string file = NewFileName(), no_date = "STOCKINDATA_" + DateTime.Today.Year + "13" + random.Next(10, 99) + "01.txt";
+            IF_SIE_TEMP_TR good = DataSystemTests.Vehicle(file, 2);
+            // each bad price waits 10 s: the run takes longer than the one-minute time_out
+            string[] lines = Enumerable.Range(1, 9).Select(i => i == 2 ? Line(good) : Line(DataSystemTests.Vehicle(file, i)).Replace(",WHT,", ",WHT,x")).ToArray();
+            File.WriteAllLines(FtpSystemTests.FtpFolder + file, lines);
+            File.WriteAllLines(FtpSystemTests.FtpFolder + no_date, new[] { Line(DataSystemTests.Vehicle(no_date, 1)) });
+
+            AssertEnds(Start("data_from", "ftp", "auto_close_program", "OFF", "time_out", "1"), 150);
+
+            Assert.Contains("Error Insert IF_SIE_TEMP_HD", Log);
+            Assert.Contains("VIN : " + good.VIN + " Success", Log);
+            Assert.Contains("Timeout Expired", Log);
+            Assert.DoesNotContain("SIE Interfac end", Log);
         }
 
         [Fact]

@@ -148,6 +148,8 @@ namespace OBTETIX
                                         limited_count = 0;
                                     }
                                 }
+                                bool download_fail = TryLoop;
+                                limited_count = 0;
                                 TryLoop = true;
                                 //END Download file-----------------------------------------------------------------------------
                                 //Check Size file--------------------------------------------------------------------------------
@@ -166,20 +168,25 @@ namespace OBTETIX
                                 {
                                     isSizeCheck = sv_filesize == dl_filesize;
                                 }
-                                if (isSizeCheck)
+                                if (download_fail)
+                                {
+                                    TryLoop = false;
+                                }
+                                else if (isSizeCheck)
                                 {
                                     result = "";
                                     BG_FTP_WORK.ReportProgress(0, "Download " + fn.fName + " complete....." + GetDateUS("dd/MM/yyyy hh:mm:ss"));
                                     BG_FTP_WORK.ReportProgress(0, "Ftp Delete " + fn.fName);
-                                    while (!ftp.delete(fn.fName, out result))
+                                    while (!ftp.delete(fn.fName, out result) && limited_count++ < limited_error)
                                     {
                                         BG_FTP_WORK.ReportProgress(1, "Ftp Delete Fail " + fn.fName);
                                         System.Threading.Thread.Sleep(10 * 1000);
                                     }
-                                    BG_FTP_WORK.ReportProgress(0, "Ftp Delete " + fn.fName + " complete....." + GetDateUS("dd/MM/yyyy hh:mm:ss"));
+                                    limited_count = 0;
+                                    BG_FTP_WORK.ReportProgress(result == "" ? 0 : 1, "Ftp Delete " + fn.fName + (result == "" ? " complete....." : " fail.....") + GetDateUS("dd/MM/yyyy hh:mm:ss"));
                                     list_file_name.Add(new FileName() { fName = fn.fName });
                                     TryLoop = false;
-                                    reconnect = 0;//Call connect ftp again reset count
+                                    reconnect = Convert.ToInt16(ConfigurationManager.AppSettings["connect_ftp_fail"]);//Call connect ftp again reset count
                                 }
                                 else
                                 {
@@ -267,12 +274,18 @@ namespace OBTETIX
                                         limited_count = 0;
                                     }
                                 }
+                                bool download_fail = TryLoop;
+                                limited_count = 0;
                                 TryLoop = true;
                                 //END Download file-----------------------------------------------------------------------------
                                 //Check Size file--------------------------------------------------------------------------------
                                 dl_filesize = txt_sys.GetFileSize(path_backup + "\\" + fn.fName);
                                 BG_FTP_WORK.ReportProgress(0, "File name " + fn.fName + Environment.NewLine + "-- Directory size = " + Convert.ToString(sv_filesize) + " bytes" + Environment.NewLine + "-- Download size = " + Convert.ToString(dl_filesize) + " bytes");
-                                if (sv_filesize == dl_filesize)
+                                if (download_fail)
+                                {
+                                    TryLoop = false;
+                                }
+                                else if (sv_filesize == dl_filesize)
                                 {
                                     result = "";
                                     BG_FTP_WORK.ReportProgress(0, "Download " + fn.fName + " complete....." + GetDateUS("dd/MM/yyyy hh:mm:ss"));
@@ -281,7 +294,7 @@ namespace OBTETIX
                                     BG_FTP_WORK.ReportProgress(0, "Directory Delete " + fn.fName + " complete....." + GetDateUS("dd/MM/yyyy hh:mm:ss"));
                                     list_file_name.Add(new FileName() { fName = fn.fName });
                                     TryLoop = false;
-                                    reconnect = 0;
+                                    reconnect = Convert.ToInt16(ConfigurationManager.AppSettings["connect_ftp_fail"]);
                                 }
                                 else
                                 {
@@ -341,7 +354,7 @@ namespace OBTETIX
         {
             if (list_file_name.Count > 0)
             {
-                this.BG_IMPORTDATA_WORK();
+                new Thread(this.BG_IMPORTDATA_WORK) { IsBackground = true }.Start();
 
             }
             else
@@ -385,7 +398,7 @@ namespace OBTETIX
                     if (!data_sys.Insert_IF_SIE_TEMP_HD(dataHD, out result, ref isComplete))
                     {
                         BG_IMPORTDATA_WORK_ProgressChanged(1, "Error Insert IF_SIE_TEMP_HD : " + result);
-                        return;
+                        continue;
                     }
                     else
                     {
@@ -448,7 +461,7 @@ namespace OBTETIX
                     }
                 }
             }
-            txt_Display.Text += "Insert Data to table complete.....";
+            this.Invoke((MethodInvoker)(() => txt_Display.Text += "Insert Data to table complete....."));
             this.LogFile("Insert Data to table complete.....");
 
             if (list_file_name.Count > 0)
@@ -457,7 +470,7 @@ namespace OBTETIX
             }
             else
             {
-                txt_Display.Text += "Not Found File Data .... " + GetDateUS("dd/MM/yyyy hh:mm:ss") + Environment.NewLine;
+                this.Invoke((MethodInvoker)(() => txt_Display.Text += "Not Found File Data .... " + GetDateUS("dd/MM/yyyy hh:mm:ss") + Environment.NewLine));
                 this.LogFile("Not Found File Data .... " + GetDateUS("dd/MM/yyyy hh:mm:ss") + Environment.NewLine);
             }
             this.SetLastPositionDisplay();
@@ -465,6 +478,11 @@ namespace OBTETIX
 
         private void BG_IMPORTDATA_WORK_ProgressChanged(int ProgressPercentage, string UserState)
         {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Action<int, string>(BG_IMPORTDATA_WORK_ProgressChanged), ProgressPercentage, UserState);
+                return;
+            }
             if (ProgressPercentage == 1)
                 txt_Display.ForeColor = Color.Red;
             else
@@ -513,7 +531,7 @@ namespace OBTETIX
                                 System.Threading.Thread.Sleep(2000);
                             }
                             System.Threading.Thread.Sleep(10 * 1000);
-                            return;
+                            continue;
                         }
                         //CHECK DULICATE DATA
                         data_sys = new DataSystem();
@@ -650,14 +668,14 @@ namespace OBTETIX
             //SENT MAIL ERROR-END----------
             program_end = DateTime.Now;
             TimeSpan diff = program_end - program_start;
-            int minutes = diff.Minutes;
+            int minutes = (int)diff.TotalMinutes;
             int seconds = diff.Seconds;
             string diff_time = minutes > 0 ? minutes.ToString() + " Minutes" : seconds.ToString() + " Seconds";
-            txt_Display.Text = txt_Display.Text + "Program Program SIE Interfac start : " + program_start.ToString("dd/MM/yyyy hh:mm:ss") + Environment.NewLine;
+            this.Invoke((MethodInvoker)(() => txt_Display.Text = txt_Display.Text + "Program Program SIE Interfac start : " + program_start.ToString("dd/MM/yyyy hh:mm:ss") + Environment.NewLine));
             this.LogFile("Program Program SIE Interfac start : " + program_start.ToString("dd/MM/yyyy hh:mm:ss") + Environment.NewLine);
-            txt_Display.Text = txt_Display.Text + "Program Program SIE Interfac end : " + program_end.ToString("dd/MM/yyyy hh:mm:ss") + Environment.NewLine;
+            this.Invoke((MethodInvoker)(() => txt_Display.Text = txt_Display.Text + "Program Program SIE Interfac end : " + program_end.ToString("dd/MM/yyyy hh:mm:ss") + Environment.NewLine));
             this.LogFile("Program Program SIE Interfac end : " + program_end.ToString("dd/MM/yyyy hh:mm:ss") + Environment.NewLine);
-            txt_Display.Text = txt_Display.Text + "Program Program SIE Interfac proess : " + diff_time + Environment.NewLine;
+            this.Invoke((MethodInvoker)(() => txt_Display.Text = txt_Display.Text + "Program Program SIE Interfac proess : " + diff_time + Environment.NewLine));
             this.LogFile("Program Program SIE Interfac proess : " + diff_time + Environment.NewLine);
             this.LogFile("//-------------------------------------------------------------//" + Environment.NewLine);
             this.SetLastPositionDisplay();
@@ -666,6 +684,11 @@ namespace OBTETIX
 
         private void BG_STOCK_WORK_ProgressChanged(int ProgressPercentage, string UserState)
         {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new Action<int, string>(BG_STOCK_WORK_ProgressChanged), ProgressPercentage, UserState);
+                return;
+            }
             if (ProgressPercentage == 1)
                 txt_Display.ForeColor = Color.Red;
             else
@@ -831,6 +854,11 @@ namespace OBTETIX
 
         private void AutoClose()
         {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new MethodInvoker(AutoClose));
+                return;
+            }
             if (auto_close == "ON")
             {
                 Application.Exit();
@@ -841,6 +869,11 @@ namespace OBTETIX
 
         private void SetLastPositionDisplay()
         {
+            if (this.InvokeRequired)
+            {
+                this.Invoke(new MethodInvoker(SetLastPositionDisplay));
+                return;
+            }
             int len = txt_Display.Text.Length;
             txt_Display.Select(len, 0);
             txt_Display.ScrollToCaret();
