@@ -162,10 +162,21 @@ namespace OBTETIX.CoreSIE
             }
             if (error != "")
             {
+                Rollback();
+            }
+            return dt;
+        }
+
+        /// <summary>
+        /// Rolls back the transaction of StartTransaction and closes its connection, unless that is done already
+        /// </summary>
+        public void Rollback()
+        {
+            if (tran != null && con.State == ConnectionState.Open)
+            {
                 tran.Rollback();
                 con.Close();
             }
-            return dt;
         }
 
         public void Commit()

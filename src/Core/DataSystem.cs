@@ -396,6 +396,11 @@ ORDER BY ORDER_LIST_DATE DESC";
 
                     dt = con.ExecuteStored("SIE_ST_Vehicle_Receive_TR_Ins", out error);
                 }
+                else if (error == "")
+                {
+                    error = "Not found DOCUMENT_NO from SIE_ST_Vehicle_Receive_hd_Ins";
+                    con.Rollback();
+                }
 
                 if (error == "")
                 {
@@ -482,6 +487,7 @@ ORDER BY ORDER_LIST_DATE DESC";
             }
             catch (Exception ex)
             {
+                con.Rollback();
                 error = "Error Exception : " + ex.Message;
                 return false;
             }

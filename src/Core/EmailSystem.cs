@@ -27,7 +27,11 @@ namespace OBTETIX.CoreSIE
                     smtp.UseDefaultCredentials = false;
                     smtp.Credentials = cred;
                     smtp.EnableSsl = true;
-                    smtp.Send(email);
+                    using (email)
+                    using (smtp)
+                    {
+                        smtp.Send(email);
+                    }
                 }
                 else
                 {
@@ -39,7 +43,11 @@ namespace OBTETIX.CoreSIE
 
                     SmtpClient smtp = new SmtpClient(mail.mail_server);
                     smtp.Port = 25;
-                    smtp.Send(email);
+                    using (email)
+                    using (smtp)
+                    {
+                        smtp.Send(email);
+                    }
                 }
             }
             catch (Exception ex)

@@ -111,6 +111,13 @@ namespace OBTETIX.Tests
             Assert.False(StockIn(midway, out error));
             Assert.Contains("ENGINE_NO", error);
             AssertNothingStocked(midway);
+
+            // the header is made, then the price can't be taken: rolled back, so the next vehicle's header goes in at once
+            IF_SIE_TEMP_TR no_price = Vehicle("STOCKINDATA_refused.txt", 4);
+            no_price.PRICELIST = "n/a";
+            Assert.False(StockIn(no_price, out error));
+            Assert.StartsWith("Error Exception", error);
+            Assert.True(StockIn(Vehicle("STOCKINDATA_refused.txt", 5), out error), error);
         }
 
         [Fact]

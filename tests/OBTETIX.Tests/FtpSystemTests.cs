@@ -9,7 +9,6 @@ namespace OBTETIX.Tests
     /// <summary>
     /// Against the vsftpd that .ci/services starts on localhost:2121
     /// </summary>
-    [Collection("FTP folder")]
     public class FtpSystemTests
     {
         public const string FtpFolder = "/var/tmp/obtetix/ftp/SIE/";

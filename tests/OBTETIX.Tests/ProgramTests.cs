@@ -14,7 +14,6 @@ namespace OBTETIX.Tests
     /// settings, against the servers of .ci/services; each waits for the program to end by itself. V2Host.exe starts
     /// SIE_ControlV2 the same way.
     /// </summary>
-    [Collection("FTP folder")]
     public class ProgramTests
     {
         private static readonly Random random = new Random();
