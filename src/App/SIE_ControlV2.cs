@@ -141,7 +141,7 @@ namespace OBTETIX
                                     {
                                         limited_count++;
                                         BG_FTP_WORK.ReportProgress(1, "Error " + Convert.ToString(limited_count) + " Ftp Download File name " + fn.fName + " Description : " + result);
-                                        System.Threading.Thread.Sleep(10 * 1000);
+                                        System.Threading.Thread.Sleep(wait_error * 1000);
                                     }
                                     else
                                     {
@@ -180,7 +180,7 @@ namespace OBTETIX
                                     while (!ftp.delete(fn.fName, out result) && limited_count++ < limited_error)
                                     {
                                         BG_FTP_WORK.ReportProgress(1, "Ftp Delete Fail " + fn.fName);
-                                        System.Threading.Thread.Sleep(10 * 1000);
+                                        System.Threading.Thread.Sleep(wait_error * 1000);
                                     }
                                     limited_count = 0;
                                     BG_FTP_WORK.ReportProgress(result == "" ? 0 : 1, "Ftp Delete " + fn.fName + (result == "" ? " complete....." : " fail.....") + GetDateUS("dd/MM/yyyy hh:mm:ss"));
@@ -219,10 +219,10 @@ namespace OBTETIX
                             {
                                 System.Threading.Thread.Sleep(2000);
                             }
-                            string err = SendErrorConnectFtpMail();
+                            SendErrorConnectFtpMail();
                         }
                         BG_FTP_WORK.ReportProgress(1, "Error : " + ex.Message);
-                        System.Threading.Thread.Sleep(10 * 1000);
+                        System.Threading.Thread.Sleep(wait_error * 1000);
                         BG_FTP_WORK.ReportProgress(0, "Reconnect " + Convert.ToString(reconnect));
 
                     }
@@ -267,7 +267,7 @@ namespace OBTETIX
                                     {
                                         limited_count++;
                                         BG_FTP_WORK.ReportProgress(1, "Error " + Convert.ToString(limited_count) + " Directory Download File name " + fn.fName + " Description : " + result);
-                                        System.Threading.Thread.Sleep(10 * 1000);
+                                        System.Threading.Thread.Sleep(wait_error * 1000);
                                     }
                                     else
                                     {
@@ -326,10 +326,10 @@ namespace OBTETIX
                             {
                                 System.Threading.Thread.Sleep(2000);
                             }
-                            string err = SendErrorConnectFtpMail();
+                            SendErrorConnectFtpMail();
                         }
                         BG_FTP_WORK.ReportProgress(1, "Error : " + ex.Message);
-                        System.Threading.Thread.Sleep(10 * 1000);
+                        System.Threading.Thread.Sleep(wait_error * 1000);
                         BG_FTP_WORK.ReportProgress(0, "Reconnect " + Convert.ToString(reconnect));
                     }
                 } while (TryLoop && reconnect > 0);
@@ -381,7 +381,7 @@ namespace OBTETIX
                 if (result != "")
                 {
                     BG_IMPORTDATA_WORK_ProgressChanged(1, result);
-                    System.Threading.Thread.Sleep(10 * 1000);
+                    System.Threading.Thread.Sleep(wait_error * 1000);
                 }
                 if (import_data != null && (import_data.Rows.Count > 0))
                 {
@@ -452,7 +452,7 @@ namespace OBTETIX
                         if (!data_sys.Insert_IF_SIE_TEMP_TR(detail, out result, ref isComplete))
                         {
                             BG_IMPORTDATA_WORK_ProgressChanged(1, "Error Insert IF_SIE_TEMP_TR : " + result);
-                            System.Threading.Thread.Sleep(10 * 1000);
+                            System.Threading.Thread.Sleep(wait_error * 1000);
                         }
                         while (!isComplete)
                         {
@@ -530,7 +530,7 @@ namespace OBTETIX
                             {
                                 System.Threading.Thread.Sleep(2000);
                             }
-                            System.Threading.Thread.Sleep(10 * 1000);
+                            System.Threading.Thread.Sleep(wait_error * 1000);
                             continue;
                         }
                         //CHECK DULICATE DATA
@@ -652,7 +652,7 @@ namespace OBTETIX
                                 {
                                     System.Threading.Thread.Sleep(2000);
                                 }
-                                System.Threading.Thread.Sleep(10 * 1000);
+                                System.Threading.Thread.Sleep(wait_error * 1000);
                             }
                         }
                     }
@@ -714,7 +714,7 @@ namespace OBTETIX
                     {
                         return;
                     }
-                    System.Threading.Thread.Sleep(10 * 1000);
+                    System.Threading.Thread.Sleep(wait_error * 1000);
                 }
             }
             catch (Exception ex)
@@ -781,7 +781,6 @@ namespace OBTETIX
         private string SendErrorMail()
         {
             string list_data = "";
-            string result = "";
             foreach (FileName fn in list_file_name)
             {
                 data_sys = new DataSystem();
@@ -790,8 +789,8 @@ namespace OBTETIX
             if (list_data != "")
             {
                 string savepath = ConfigurationManager.AppSettings["path_LogEmailError"];
-                int lenght = savepath.LastIndexOf("\\");
-                string folder = savepath.Substring(0, lenght);
+                int index_split = savepath.LastIndexOf("\\");
+                string folder = savepath.Substring(0, index_split);
                 if (!Directory.Exists(folder))
                 {
                     Directory.CreateDirectory(folder);
@@ -806,20 +805,19 @@ namespace OBTETIX
                     File.WriteAllText(savepath, list_data);
                 }
             }
-            return result;
+            return "";
         }
 
         private string SendErrorConnectFtpMail()
         {
             string list_data = "";
-            string result = "";
             data_sys = new DataSystem();
             list_data += data_sys.GetErrorConnectFtpData();
             if (list_data != "")
             {
                 string savepath = ConfigurationManager.AppSettings["path_LogEmailError"];
-                int lenght = savepath.LastIndexOf("\\");
-                string folder = savepath.Substring(0, lenght);
+                int index_split = savepath.LastIndexOf("\\");
+                string folder = savepath.Substring(0, index_split);
                 if (!Directory.Exists(folder))
                 {
                     Directory.CreateDirectory(folder);
