@@ -354,7 +354,8 @@ namespace OBTETIX
         {
             if (list_file_name.Count > 0)
             {
-                new Thread(this.BG_IMPORTDATA_WORK) { IsBackground = true }.Start();
+                //the window that time_out closes ends the run
+                new Thread(() => { try { this.BG_IMPORTDATA_WORK(); } catch (InvalidOperationException) when (!this.IsHandleCreated) { } }) { IsBackground = true }.Start();
 
             }
             else
@@ -472,8 +473,8 @@ namespace OBTETIX
             {
                 this.Invoke((MethodInvoker)(() => txt_Display.Text += "Not Found File Data .... " + GetDateUS("dd/MM/yyyy hh:mm:ss") + Environment.NewLine));
                 this.LogFile("Not Found File Data .... " + GetDateUS("dd/MM/yyyy hh:mm:ss") + Environment.NewLine);
+                this.SetLastPositionDisplay();
             }
-            this.SetLastPositionDisplay();
         }
 
         private void BG_IMPORTDATA_WORK_ProgressChanged(int ProgressPercentage, string UserState)

@@ -73,6 +73,7 @@ namespace OBTETIX.Tests
                     program.Kill();
                     Assert.Fail("the program is still running after " + seconds + " s");
                 }
+                Assert.Equal(0, program.ExitCode);
             }
         }
 
